@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace LocalDeposit
 {
-    internal static class Commands
+    internal static partial class Commands
     {
         /// <summary>
         /// Shown for empty input, unknown options and help.
@@ -592,6 +592,9 @@ namespace LocalDeposit
             return sb.ToString();
         }
     }
+
+    // What ConfirmParser makes of a typed word: None when it answers nothing.
+    internal enum Answer { None, Confirm, Deny }
 
     // What /c and /d say. Anything else is not an answer and changes nothing.
     internal static class ConfirmParser

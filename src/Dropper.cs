@@ -89,7 +89,7 @@ internal static class Dropper
                 note = " (the quota needs $" + needed + "; the Company pays " + Math.Round(rate * 100f) + "% right now, so an item worth $" + target + " sells for $" + SellPlanner.CreditsFor(target, rate) + ")";
         }
 
-        var candidates = Seller.Gather(UnityEngine.Object.FindObjectOfType<DepositItemsDesk>(), start, false);
+        var candidates = Seller.Gather(UnityEngine.Object.FindObjectOfType<DepositItemsDesk>(), start, false, null);
         SellCandidate? biggest = null;
         int top = 0;
         foreach (SellCandidate c in candidates)

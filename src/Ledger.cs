@@ -13,7 +13,7 @@ namespace LocalDeposit
     /// The ledger exists only in memory and is mirrored to the journal. Busy serializes deposits
     /// and restores, and BatchActive marks a running batched undeposit.
     /// </summary>
-    static class Ledger
+    static partial class Ledger
     {
         static readonly List<LedgerEntry> entries = new List<LedgerEntry>();
 
@@ -83,7 +83,7 @@ namespace LocalDeposit
             get { return Path.Combine(BepInEx.Paths.ConfigPath, "LocalDeposit.recovery.txt"); }
         }
 
-        static bool OnShip(StartOfRound sor, GrabbableObject g)
+        internal static bool OnShip(StartOfRound sor, GrabbableObject g)
         {
             // && binds tighter than ||, so anything under a VehicleController counts as on the
             // ship even when the room bounds are missing.
@@ -1113,16 +1113,17 @@ namespace LocalDeposit
         }
 
         /// <summary>
-        /// No Recount here. totalValue is zeroed directly, and the journal is deleted unless
-        /// keepJournal keeps it on disk for a later recovery.
+        /// No Recount here. totalValue is zeroed directly. confirmedEnd (a new session, or a
+        /// session that ended) keeps the journal on disk for a later recovery; a ship reset
+        /// deletes it.
         /// </summary>
-        public static void Clear(string reason, bool keepJournal = false)
+        public static void Clear(string reason, bool confirmedEnd = false)
         {
             if (entries.Count > 0)
                 Plugin.Log.LogWarning("Ledger cleared (" + reason + "): dropping " + entries.Count + " items worth $" + totalValue + ".");
             entries.Clear();
             totalValue = 0;
-            if (!keepJournal) DeleteJournalFiles();
+            if (!confirmedEnd) DeleteJournalFiles();
             // Busy is released even if an operation still held it.
             Busy = false;
             AutoDeposit.Disarm();

@@ -31,6 +31,9 @@ namespace LocalDeposit
         public int SaveData;
     }
 
+    // Where /merge takes its target kind: Config = the [Merge] Merge Item setting, Ship = -r, All = -tr.
+    internal enum MergeRandom { Config, Ship, All }
+
     internal static class Merger
     {
         public const string Help =
