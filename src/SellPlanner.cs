@@ -199,14 +199,20 @@ internal static class SellPlanner
         return true;
     }
 
-    // Amounts with an optional "k" suffix ("1.2k"); '+' joins several parts ("1k+500").
+    // Amounts with an optional "k" suffix ("1.2k"); '+' and '-' join several parts, '*'
+    // binding tighter ("1k*2+500-200").
     public static bool TryParseAmount(string text, out int amount)
     {
         amount = 0;
         if (string.IsNullOrWhiteSpace(text)) return false;
         long total = 0;
-        foreach (var part in text.Split('+'))
+        long term = 0;
+        int at = 0;
+        foreach (var part in text.Split('+', '-', '*'))
         {
+            // The sign or '*' in front of this number; the first number has none.
+            char op = at == 0 ? '+' : text[at - 1];
+            at += part.Length + 1;
             var p = part.Trim().ToLowerInvariant();
             if (p.Length == 0) return false;
             double mult = 1;
@@ -221,12 +227,61 @@ internal static class SellPlanner
                 return false;
             }
             // Each part is rounded to a whole credit, so "1.2k" gives 1200 and "0.4" gives 0. A
-            // total of 0 returns false.
-            total += (long)Math.Round(d * mult);
+            // total of 0 or less returns false.
+            double n = Math.Round(d * mult);
+            // A '*' scales the last term, so that term comes off the total and goes back on
+            // multiplied. Numbers and terms share the cap below, which keeps the product in long.
+            if (n > int.MaxValue / 2) return false;
+            if (op == '*') { total -= term; term *= (long)n; }
+            else term = op == '-' ? -(long)n : (long)n;
+            if (Math.Abs(term) > int.MaxValue / 2) return false;
+            total += term;
             // The total is capped at half of int.MaxValue, the same limit MinRawFor and Pick use.
             if (total > int.MaxValue / 2) return false;
         }
         amount = (int)total;
         return amount > 0;
+    }
+
+    // The days the overtime formula counts. The bonus the game pays comes out 15 short of the
+    // formula with the days the terminal shows, so one day fewer is counted, never below 0.
+    public static int RealDays(int daysUntilDeadline, float globalTimeAtEndOfDay)
+    {
+        return Math.Max(0, daysUntilDeadline - 1);
+    }
+
+    // The overtime bonus paid when the quota period ends: (fulfilled - quota) / 5 + 15 per day,
+    // in whole credits; 0 while the quota is not exceeded.
+    public static int OvertimeFor(int profitQuota, int quotaFulfilled, int days)
+    {
+        long over = (long)quotaFulfilled - profitQuota;
+        if (over <= 0) return 0;
+        return (int)Math.Max(0, Math.Min(int.MaxValue, over / 5 + 15L * days));
+    }
+
+    // The credits to sell now so that what counts reaches amount: -e counts the terminal's
+    // credits; -o counts the new overtime this sale adds; -eo counts both and the overtime
+    // already earned. 0 or less means nothing needs selling. Seller's plan line is
+    // existing + overtime already earned + this + new overtime = amount.
+    public static int CreditsNeeded(int amount, int existing, bool existingOnly, bool overtimeOnly,
+        int profitQuota, int quotaFulfilled, int days)
+    {
+        long need = amount;
+        if (existingOnly) need -= existing;
+        int earned = OvertimeFor(profitQuota, quotaFulfilled, days);
+        if (existingOnly && overtimeOnly) need -= earned;
+        if (need <= 0) return 0;
+        if (!overtimeOnly) return (int)need;
+        // Selling more never lowers the overtime, so the smallest sale that reaches the need is
+        // found by halving: sold + new overtime >= need holds at need itself.
+        int lo = 0, hi = (int)need;
+        while (lo < hi)
+        {
+            int mid = lo + (hi - lo) / 2;
+            long counted = (long)mid + OvertimeFor(profitQuota, (int)Math.Min(int.MaxValue, (long)quotaFulfilled + mid), days) - earned;
+            if (counted >= need) hi = mid;
+            else lo = mid + 1;
+        }
+        return lo;
     }
 }
