@@ -1,0 +1,27 @@
+// Stand-in for BepInEx's logging: each line goes to LogOutput.log in the BepInEx folder;
+// warnings and errors are also shown on the console.
+using System;
+using System.IO;
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public void LogInfo(object data) { Log("Info", data, false); }
+        public void LogWarning(object data) { Log("Warning", data, true); }
+        public void LogError(object data) { Log("Error", data, true); }
+        public void LogDebug(object data) { Log("Debug", data, false); }
+
+        void Log(string level, object data, bool console)
+        {
+            string line = "[" + level.PadRight(7) + ":" + SourceName + "] " + data;
+            Directory.CreateDirectory(Paths.BepInExRootPath);
+            File.AppendAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), line + Environment.NewLine);
+            if (console) Console.WriteLine(line);
+        }
+    }
+}
