@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace LocalDeposit.Tests
@@ -18,7 +17,7 @@ namespace LocalDeposit.Tests
             Assert.Equal(100, Ledger.TotalValue);
             Assert.Empty(w.Items());
             // The default colour is Rainbow: a tag before every character.
-            Assert.EndsWith("$100", Regex.Replace(w.TopRight, "<[^>]*>", ""));
+            Assert.EndsWith("$100", TestHost.Plain(w.TopRight));
 
             reply = w.Type("/undeposit");
             Assert.Contains("Restored 2 items worth $100.", reply);

@@ -2,6 +2,7 @@
 // gives each test a fresh world in a fresh BepInEx folder.
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -40,9 +41,17 @@ namespace LocalDeposit.Tests
                 Plugin.ToolCfg = new ToolConfig(new ConfigFile(Path.Combine(Paths.ConfigPath, "LorlaRo.LocalDeposit.ToolDeposit.cfg"), true));
             }
             Pending.Clear();
+            Output = new StringWriter();
+            Console.SetOut(Output);
             world.StartSession();
             return world;
         }
+
+        // What the stand-in HUD printed (chat lines, tips) and the log's warnings, since NewWorld.
+        public static StringWriter Output { get; private set; }
+
+        // Text without its colour tags.
+        public static string Plain(string text) { return Regex.Replace(text, "<[^>]*>", ""); }
 
         public static string Log { get { return File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")); } }
     }
