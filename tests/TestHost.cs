@@ -41,6 +41,8 @@ namespace LocalDeposit.Tests
                 Plugin.ToolCfg = new ToolConfig(new ConfigFile(Path.Combine(Paths.ConfigPath, "LorlaRo.LocalDeposit.ToolDeposit.cfg"), true));
             }
             Pending.Clear();
+            // A recovery set loaded by an earlier test outlives its world.
+            Ledger.DiscardRecovery();
             Output = new StringWriter();
             Console.SetOut(Output);
             world.StartSession();
