@@ -7,18 +7,17 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        readonly string sourceName;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) { Log("Info", data, false); }
         public void LogWarning(object data) { Log("Warning", data, true); }
         public void LogError(object data) { Log("Error", data, true); }
-        public void LogDebug(object data) { Log("Debug", data, false); }
 
         void Log(string level, object data, bool console)
         {
-            string line = "[" + level.PadRight(7) + ":" + SourceName + "] " + data;
+            string line = "[" + level.PadRight(7) + ":" + sourceName + "] " + data;
             Directory.CreateDirectory(Paths.BepInExRootPath);
             File.AppendAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), line + Environment.NewLine);
             if (console) Console.WriteLine(line);

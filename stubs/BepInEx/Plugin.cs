@@ -30,7 +30,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -51,7 +50,6 @@ namespace BepInEx
         // Set by the host before anything is loaded.
         public static string BepInExRootPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx");
         public static string ConfigPath { get { return Path.Combine(BepInExRootPath, "config"); } }
-        public static string PluginPath { get { return Path.Combine(BepInExRootPath, "plugins"); } }
     }
 }
 
@@ -66,10 +64,10 @@ namespace BepInEx.Bootstrap
 
         public static List<PluginInfo> LoadPlugin(string path)
         {
-            return LoadPlugin(Assembly.LoadFrom(path), path);
+            return LoadPlugin(Assembly.LoadFrom(path));
         }
 
-        public static List<PluginInfo> LoadPlugin(Assembly assembly, string location = null)
+        public static List<PluginInfo> LoadPlugin(Assembly assembly)
         {
             List<PluginInfo> loaded = new List<PluginInfo>();
             foreach (Type type in assembly.GetTypes())
@@ -82,7 +80,7 @@ namespace BepInEx.Bootstrap
                     ManagerObject = new GameObject("BepInEx_Manager");
                     UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
                 }
-                PluginInfo info = new PluginInfo { Metadata = meta, Location = location ?? assembly.Location };
+                PluginInfo info = new PluginInfo { Metadata = meta };
                 PluginInfos[meta.GUID] = info;
                 info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
                 loaded.Add(info);

@@ -29,8 +29,6 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public bool activeSelf { get { return active; } }
-
         public bool activeInHierarchy
         {
             get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
@@ -65,14 +63,6 @@ namespace UnityEngine
             foreach (Component c in components)
                 if (!c.destroyed && c is T t) return t;
             return default(T);
-        }
-
-        public T[] GetComponents<T>()
-        {
-            List<T> list = new List<T>();
-            foreach (Component c in components)
-                if (!c.destroyed && c is T t) list.Add(t);
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>()
@@ -203,8 +193,6 @@ namespace UnityEngine
         internal void ResetEngineState() { awoken = false; started = false; }
 
         public Coroutine StartCoroutine(IEnumerator routine) { return Loop.StartCoroutine(this, routine); }
-
-        public void StopAllCoroutines() { Loop.StopCoroutines(this); }
     }
 
     public sealed class Coroutine
@@ -216,9 +204,7 @@ namespace UnityEngine
         internal bool done;
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }

@@ -17,10 +17,12 @@ namespace UnityEngine
         static readonly List<Object> pendingDestroy = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
+        // Simulated seconds since the start.
+        static float now;
+
         public static void Step()
         {
-            Time.frameCount++;
-            Time.time += FrameSeconds;
+            now += FrameSeconds;
             foreach (MonoBehaviour b in Running())
                 if (!b.started) { b.started = true; Call(b, "Start"); }
             foreach (MonoBehaviour b in Running())
@@ -134,7 +136,7 @@ namespace UnityEngine
         {
             if (c.done) return;
             if (!c.owner || !c.owner.gameObject.activeInHierarchy) { Stop(c); return; }
-            if (c.waitingFor is WaitForSeconds && Time.time + 1e-4f < c.resumeAt) return;
+            if (c.waitingFor is WaitForSeconds && now + 1e-4f < c.resumeAt) return;
             if (c.waitingFor is Coroutine inner && !inner.done) return;
             Advance(c);
         }
@@ -152,7 +154,7 @@ namespace UnityEngine
                 return;
             }
             c.waitingFor = c.routine.Current;
-            if (c.waitingFor is WaitForSeconds w) c.resumeAt = Time.time + w.seconds;
+            if (c.waitingFor is WaitForSeconds w) c.resumeAt = now + w.seconds;
         }
 
         // Calls a lifecycle method by name, whatever its visibility; an exception is reported and

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): colliders as plain boxes, Random, a Physics that
-// hits nothing (no physics is rebuilt), Application, ScriptableObject and Time.
+// hits nothing (no physics is rebuilt), Application and ScriptableObject.
 using System;
 
 namespace UnityEngine
@@ -19,11 +19,7 @@ namespace UnityEngine
     {
         static readonly System.Random rng = new System.Random();
 
-        public static int Range(int min, int max) { return max <= min ? min : rng.Next(min, max); }
-
         public static float Range(float min, float max) { return min + (float)rng.NextDouble() * (max - min); }
-
-        public static float value { get { return (float)rng.NextDouble(); } }
 
         public static Vector2 insideUnitCircle
         {
@@ -61,12 +57,5 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() { return new T(); }
-    }
-
-    public static class Time
-    {
-        public static float time { get; internal set; }
-        public static float deltaTime { get { return Loop.FrameSeconds; } }
-        public static int frameCount { get; internal set; }
     }
 }

@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public virtual string name { get { return objectName; } set { objectName = value ?? ""; } }
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() { return id; }
 
         public static bool operator ==(Object a, Object b)
         {
@@ -55,45 +53,22 @@ namespace UnityEngine
             Loop.QueueDestroy(o);
         }
 
-        public static void DestroyImmediate(Object o) { Loop.DestroyNow(o); }
-
         public static void DontDestroyOnLoad(Object o)
         {
             GameObject go = o as GameObject ?? (o as Component)?.gameObject;
             if (go != null) go.transform.root.gameObject.keepOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Instantiate(original, null, false, default(Vector3), Quaternion.identity);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return Instantiate(original, null, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return Instantiate(original, parent, true, position, rotation);
-        }
-
-        static T Instantiate<T>(T original, Transform parent, bool place, Vector3 position, Quaternion rotation) where T : Object
+        // A live copy of the object tree, placed in the world under the parent.
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null) return (T)original.CloneShallow();
-            GameObject copy = GameObject.CloneTree(source, parent);
-            if (place)
-            {
-                copy.transform.position = position;
-                copy.transform.rotation = rotation;
-            }
-            copy.name = source.name + "(Clone)";
+            GameObject copy = GameObject.CloneTree(original, parent);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            copy.name = original.name + "(Clone)";
             copy.AwakeTree();
-            if (original is GameObject) return (T)(Object)copy;
-            int index = source.components.IndexOf((Component)(Object)original);
-            return (T)(Object)copy.components[index];
+            return copy;
         }
 
         public static T FindObjectOfType<T>() where T : Object
@@ -104,12 +79,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object { return new List<T>(Live<T>()).ToArray(); }
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object
-        {
-            List<T> list = new List<T>(Live<T>());
-            if (mode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
-            return list.ToArray();
-        }
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object { return FindObjectsOfType<T>(); }
 
         static IEnumerable<T> Live<T>() where T : Object
         {

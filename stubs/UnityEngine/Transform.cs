@@ -38,7 +38,5 @@ namespace UnityEngine
         }
 
         public Vector3 InverseTransformPoint(Vector3 point) { return point - position; }
-
-        public Vector3 TransformPoint(Vector3 point) { return position + point; }
     }
 }
