@@ -66,7 +66,8 @@ internal static class ToolBuyer
         Terminal terminal = Object.FindObjectOfType<Terminal>();
         if (terminal == null || terminal.buyableItemsList == null) return "No terminal found, so nothing can be bought.\n";
 
-        // Short of a tool: its keep amount less what the ship holds and what is stored.
+        // Short of a tool: its keep amount less what the ship holds, what is stored and what is
+        // already ordered for the next dropship.
         int[] ship = Ledger.ToolShipCounts();
         List<int> store = new List<int>();      // index in buyableItemsList, per tool short of
         List<int> shortBy = new List<int>();
@@ -76,15 +77,15 @@ internal static class ToolBuyer
             int keep = cfg.Keep(t);
             if (keep < 0) continue;
             string name = ToolConfig.Names[t];
-            int missing = keep - ship[t] - Ledger.StoredToolCount(name);
-            if (missing <= 0) continue;
             int i = StoreIndex(terminal, name);
+            int missing = keep - ship[t] - Ledger.StoredToolCount(name) - terminal.orderedItemsFromTerminal.FindAll(o => o == i).Count;
+            if (missing <= 0) continue;
             if (i < 0) { notSold.Add(name); continue; }
             store.Add(i);
             shortBy.Add(missing);
         }
         if (store.Count == 0 && notSold.Count == 0)
-            return "Nothing to buy. Every tool is at its keep amount (stored ones count).\n";
+            return "Nothing to buy. Every tool is at its keep amount (stored and ordered ones count).\n";
         if (store.Count == 0)
             return "The terminal does not sell " + string.Join(", ", notSold.ToArray()) + ", so nothing can be bought.\n";
 
