@@ -143,9 +143,7 @@ namespace LocalDeposit.Tests
             // The two on order count, so nothing is bought twice; with a keep of 4 one is still short.
             Assert.StartsWith("Nothing to buy.", w.Type("/tools -b"));
             Assert.Equal(42, w.Terminal.groupCredits);
-            string cfg = Path.Combine(Paths.ConfigPath, "LorlaRo.LocalDeposit.ToolDeposit.cfg");
-            File.WriteAllText(cfg, "[Tools]\nFlashlight = 4\n");
-            Plugin.ToolCfg = new ToolConfig(new ConfigFile(cfg, false));
+            SetKeep("Flashlight", 4);
             Assert.Contains("Would buy 1 tool for $9:\n  1x Flashlight ($9 each)\n", w.Type("/tools -b"));
         }
 
