@@ -207,6 +207,8 @@ namespace LocalDeposit
             foreach (var e in Ledger.Entries)
             {
                 if (!e.IsScrap || e.Value <= 0) continue;
+                // A deposited gift box is never merged either.
+                if (PluginConfig.Norm(e.AssetName).Contains("giftbox")) continue;
                 if (!ignoreBlacklist && Plugin.Cfg.IsBlacklisted(ItemIds.For(e))) continue;
                 list.Add(new Cand
                 {
