@@ -1,10 +1,3 @@
-using System.Collections.Concurrent;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-using Unity.Netcode;
-
 namespace LocalDeposit;
 
 /// <summary>

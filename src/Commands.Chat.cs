@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
-using UnityEngine;
-
 namespace LocalDeposit
 {
     internal static partial class Commands

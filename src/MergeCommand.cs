@@ -1,8 +1,3 @@
-using System;
-using System.Reflection;
-using HarmonyLib;
-using UnityEngine;
-
 namespace LocalDeposit
 {
     /// <summary>
