@@ -118,9 +118,7 @@ namespace LocalDeposit
             {
                 // LocalDeposit stands aside while HQoL is loaded.
                 if (HqolCheck.IsLoaded)
-                    return "LocalDeposit is disabled because HQoL is installed.\n" +
-                           "HQoL is more important and takes precedence, so /deposit and /undeposit do nothing while it is active.\n" +
-                           "Use HQoL's own deposit command, or remove HQoL if you want to use LocalDeposit.\n";
+                    return HqolCheck.Message;
                 // Everything below changes the shared ship, so only the host may run it.
                 if (!HostCheck.IsHost) return "Only the host can use LocalDeposit.\n";
                 // A confirm or deny is only a bare word with no arguments. Command words like
@@ -259,7 +257,7 @@ namespace LocalDeposit
             if (!text.StartsWith("preview", StringComparison.OrdinalIgnoreCase)) return text;
             // The original args are stored, so the confirmed run gets the same options.
             Pending.Set(command, args);
-            return text + "confirm or deny type /c or /d in terminal\n";
+            return text + Pending.Prompt;
         }
 
         private static string Deposit(bool blacklist)

@@ -87,7 +87,7 @@ internal static class Diagnostics
         // Any failure leaves game at 0, which hides the "running v" part below rather than showing
         // a wrong number.
         try { if (GameNetworkManager.Instance != null) game = GameNetworkManager.Instance.gameVersionNum; } catch { }
-        sb.Append("LocalDeposit ").Append("4.1.4").Append(", built for game v").Append(BuiltForGameVersion);
+        sb.Append("LocalDeposit ").Append(Plugin.Version).Append(", built for game v").Append(BuiltForGameVersion);
         // For example, built for 81 and running 81 gives " (match)". Running 80 gives "
         // (DIFFERENT)".
         if (game > 0) sb.Append(", running v").Append(game).Append(game == BuiltForGameVersion ? " (match)" : " (DIFFERENT)");

@@ -349,10 +349,10 @@ namespace LocalDeposit
                     return "Nothing could be merged. Nothing changed.\n";
                 }
 
-                // The sum is done in long and clamped to 1073741823 before the cast to int, so it
-                // cannot wrap negative. For example, an anchor worth $80 plus $120 of removed
-                // sources gives $200.
-                int newValue = (int)Math.Min(anchorValue + total, 1073741823L);
+                // The sum is done in long and clamped to half of int.MaxValue before the cast to
+                // int, so it cannot wrap negative. For example, an anchor worth $80 plus $120 of
+                // removed sources gives $200.
+                int newValue = (int)Math.Min(anchorValue + total, int.MaxValue / 2);
                 anchorObj.SetScrapValue(newValue);
                 // Deposited entries leave the ledger only after the anchor has its new value. If
                 // an exception is thrown before this line, they are still in the ledger.
@@ -855,7 +855,7 @@ namespace LocalDeposit
                 try { h.CreateClassProcessor(t).Patch(); Log.LogInfo("Patched " + t.Name); }
                 catch (Exception e) { Log.LogError("Patch " + t.Name + " FAILED: " + e.Message); }
             }
-            Log.LogInfo("LocalDeposit 4.1.4 loaded. Host-side only; clients need nothing installed.");
+            Log.LogInfo(Name + " " + Version + " loaded. Host-side only; clients need nothing installed.");
         }
     }
 }

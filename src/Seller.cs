@@ -191,7 +191,7 @@ namespace LocalDeposit
                     // int cast.
                     long raws = 0;
                     foreach (var c in candidates) raws += c.Value;
-                    return "Not enough scrap: you can sell about $" + SellPlanner.CreditsFor((int)Math.Min(raws, 1073741823L), rate)
+                    return "Not enough scrap: you can sell about $" + SellPlanner.CreditsFor((int)Math.Min(raws, int.MaxValue / 2), rate)
                         + " but need $" + target + ". Nothing was sold.\n";
                 }
                 foreach (int i in pick) chosen.Add(candidates[i]);
