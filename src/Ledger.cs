@@ -867,7 +867,7 @@ namespace LocalDeposit
                     }
                     catch (Exception ex)
                     {
-                        failed = failed + 1;
+                        failed++;
                         Plugin.Log.LogError("Could not restore " + e.Name + " for sale: " + ex.Message + " - entry kept.");
                     }
                 }

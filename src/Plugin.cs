@@ -359,7 +359,7 @@ namespace LocalDeposit
                 Ledger.ConsumeEntries(consume);
                 // Push the new value to the clients.
                 Ledger.SyncValues(new List<NetworkObjectReference>
-                    { ((NetworkBehaviour)anchorObj).NetworkObject }, new List<int> { newValue });
+                    { anchorObj.NetworkObject }, new List<int> { newValue });
 
                 int merged = count + (anchor != null ? 1 : 0);
                 string what = anchorObj.itemProperties.itemName;
@@ -826,8 +826,7 @@ namespace LocalDeposit
             }
             catch { }
 
-            ConfigFile cfg = new ConfigFile(newFile, saveOnInit: true);
-            return cfg;
+            return new ConfigFile(newFile, saveOnInit: true);
         }
 
         private static ToolConfig OpenToolConfig() { return new ToolConfig(new ConfigFile(Path.Combine(Paths.ConfigPath, "LorlaRo.LocalDeposit.ToolDeposit.cfg"), saveOnInit: true)); }

@@ -213,7 +213,7 @@ namespace LocalDeposit
         }
 
         // Touch the color getters at startup.
-        private void BroadcastColorCheck() { var a = BroadcastHex; var b = DepositHex; }
+        private void BroadcastColorCheck() { _ = BroadcastHex; _ = DepositHex; }
 
         // Lower-case; removes spaces, underscores and hyphens
         public static string Norm(string s)
