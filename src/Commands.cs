@@ -239,11 +239,11 @@ namespace LocalDeposit
                 // With no options the blacklist applies, and only -a turns it off.
                 return Deposit(useBlacklist);
             }
-            catch (Exception recoverError)
+            catch (Exception e)
             {
                 // Any failure becomes one generic reply, so the terminal always gets a string
                 // back.
-                Plugin.Log.LogError("Command failed: " + recoverError);
+                Plugin.Log.LogError("Command failed: " + e);
                 return "Something went wrong (see the log).\n";
             }
         }

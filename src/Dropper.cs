@@ -90,7 +90,7 @@ internal static class Dropper
         }
 
         var candidates = Seller.Gather(UnityEngine.Object.FindObjectOfType<DepositItemsDesk>(), start, false, null);
-        SellCandidate? biggest = null;
+        SellCandidate? source = null;
         int top = 0;
         foreach (SellCandidate c in candidates)
         {
@@ -103,12 +103,12 @@ internal static class Dropper
             // nothing behind.
             if (c.Value <= target) continue;
             // Prefer the smallest item above the target; on a tie prefer real scrap over a stored record.
-            if (biggest == null || c.Value < biggest.Value
-                || (c.Value == biggest.Value && biggest.Obj == null && c.Obj != null))
-                biggest = c;
+            if (source == null || c.Value < source.Value
+                || (c.Value == source.Value && source.Obj == null && c.Obj != null))
+                source = c;
         }
 
-        if (biggest == null)
+        if (source == null)
         {
             // An exact match is only offered when nothing larger exists.
             foreach (SellCandidate c in candidates)
@@ -117,28 +117,28 @@ internal static class Dropper
         }
 
         // Put the new item where the local player is, at chest height.
-        int rest = biggest.Value - target;
-        Vector3 pos = biggest.Pos;
+        int rest = source.Value - target;
+        Vector3 pos = source.Pos;
         var player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
         if (player != null) pos = player.transform.position + Vector3.up * 1.2f;
-        Vector3 euler = biggest.Obj != null ? biggest.Obj.transform.eulerAngles : biggest.Entry.Euler;
+        Vector3 euler = source.Obj != null ? source.Obj.transform.eulerAngles : source.Entry.Euler;
 
         // Value is conserved. For example, splitting $500 for a $120 target spawns $120 and leaves
         // $380 on the source.
-        GrabbableObject fresh = Ledger.SpawnNew(biggest.ItemIndex, target, pos, euler);
+        GrabbableObject fresh = Ledger.SpawnNew(source.ItemIndex, target, pos, euler);
         var refs = new List<NetworkObjectReference> { fresh.NetworkObject };
         var values = new List<int> { target };
 
-        if (biggest.Obj != null)
+        if (source.Obj != null)
         {
-            biggest.Obj.SetScrapValue(rest);
-            refs.Add(biggest.Obj.NetworkObject);
+            source.Obj.SetScrapValue(rest);
+            refs.Add(source.Obj.NetworkObject);
             values.Add(rest);
         }
         else
         {
             // A stored record: change the number, keep the saved position.
-            biggest.Entry.Value = rest;
+            source.Entry.Value = rest;
             // A stored record has no live object to sync, so the ledger totals are recounted
             // instead.
             Ledger.RecountNow();
@@ -146,12 +146,12 @@ internal static class Dropper
         // Every live object whose value changed is sent to all clients.
         Ledger.SyncValues(refs, values);
 
-        string itemName = fresh.itemProperties != null ? fresh.itemProperties.itemName : biggest.Name;
+        string itemName = fresh.itemProperties != null ? fresh.itemProperties.itemName : source.Name;
         var sb = new StringBuilder();
         sb.Append("Dropped a ").Append(itemName).Append(" worth $").Append(target).Append(note).Append(".\n");
         sb.Append("The ").Append(itemName).Append(" it came from has $").Append(rest).Append(" left")
-          .Append(biggest.Obj == null ? " (still deposited)" : "").Append(".\n");
-        Plugin.Log.LogInfo("/drop: " + itemName + " $" + target + " split from $" + biggest.Value + (biggest.Obj == null ? " (deposited)" : ""));
+          .Append(source.Obj == null ? " (still deposited)" : "").Append(".\n");
+        Plugin.Log.LogInfo("/drop: " + itemName + " $" + target + " split from $" + source.Value + (source.Obj == null ? " (deposited)" : ""));
         return sb.ToString();
     }
 

@@ -266,13 +266,13 @@ namespace LocalDeposit
                 // changes. Its total is the plain sum of all candidate values.
                 if (preview)
                 {
-                    long pprev = 0; int pdep = 0;
-                    foreach (Cand c in cands) { pprev += c.Value; if (c.Entry != null) pdep++; }
-                    string what0 = forcedIsName ? sor.allItemsList.itemsList[forcedItemIndex].itemName
+                    long sum = 0; int deposited = 0;
+                    foreach (Cand c in cands) { sum += c.Value; if (c.Entry != null) deposited++; }
+                    string targetName = forcedIsName ? sor.allItemsList.itemsList[forcedItemIndex].itemName
                         : (mode == MergeRandom.All ? "random item (any kind)" : "random item (from the ship)");
                     return "preview - nothing would be merged yet\n" +
-                           "Would merge " + cands.Count + " items" + (pdep > 0 ? " (" + pdep + " deposited)" : "") +
-                           " into 1 " + what0 + " worth $" + pprev + ".\n";
+                           "Would merge " + cands.Count + " items" + (deposited > 0 ? " (" + deposited + " deposited)" : "") +
+                           " into 1 " + targetName + " worth $" + sum + ".\n";
                 }
 
                 // The pool is non-empty here, because the empty case returned above.

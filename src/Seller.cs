@@ -73,10 +73,10 @@ namespace LocalDeposit
                 return Help;
 
             // /sell bl + [name] and /sell bl - [name].
-            string bw = (words[0] == "bl" || words[0] == "blacklist") ? "bl"
+            string listKind = (words[0] == "bl" || words[0] == "blacklist") ? "bl"
                 : (words[0] == "pr" || words[0] == "priority") ? "pr" : null;
-            if (bw != null)
-                return ManageList(bw, words);
+            if (listKind != null)
+                return ManageList(listKind, words);
 
             // Checked after the list commands, so bl and pr still work during a sale.
             if (active)
@@ -249,9 +249,9 @@ namespace LocalDeposit
             // Preview stops here, before any announcement, value change or sale.
             if (preview) return sb.ToString();
 
-            int days2 = SellPlanner.RealDays(td.daysUntilDeadline, td.globalTimeAtEndOfDay);
+            int overtimeDays = SellPlanner.RealDays(td.daysUntilDeadline, td.globalTimeAtEndOfDay);
             // Overtime is estimated with this payout already added to the fulfilled quota.
-            int overtime = SellPlanner.OvertimeFor(td.profitQuota, td.quotaFulfilled + payout, days2);
+            int overtime = SellPlanner.OvertimeFor(td.profitQuota, td.quotaFulfilled + payout, overtimeDays);
             int splitKeep = split != null ? SellPlanner.CreditsFor(split.Value - keep, rate) : 0;
             int splitSellValue = split != null ? split.Value : 0;
             // -1 tells SoldText not to report quota progress.
